@@ -47,9 +47,9 @@ namespace AzForgeSetup
                 else if (a.Equals("--install", System.StringComparison.OrdinalIgnoreCase))
                     result.AutoInstall = true;
                 else if (a.Equals("--lang", System.StringComparison.OrdinalIgnoreCase))
-                    result.Lang = Next().Equals("ru", System.StringComparison.OrdinalIgnoreCase) ? UiLang.Russian : UiLang.English;
+                    result.Lang = Next().Equals("ru", System.StringComparison.OrdinalIgnoreCase) ? UiLang.Ru : UiLang.En;
                 else if (a.Equals("--mode", System.StringComparison.OrdinalIgnoreCase))
-                    result.Mode = Next().Equals("dev", System.StringComparison.OrdinalIgnoreCase) ? SetupMode.Development : SetupMode.Play;
+                    result.Mode = Next().Equals("dev", System.StringComparison.OrdinalIgnoreCase) ? SetupMode.Developer : SetupMode.Player;
                 else if (a.Equals("--game", System.StringComparison.OrdinalIgnoreCase))
                     result.GameDir = Next();
                 else if (a.Equals("--sdk", System.StringComparison.OrdinalIgnoreCase))

@@ -2,6 +2,12 @@ using System.Collections.Generic;
 
 namespace AzForgeSetup
 {
+    internal enum SetupMode
+    {
+        Player,
+        Developer
+    }
+
     internal sealed class InstallPlan
     {
         /// <summary>
