@@ -1050,7 +1050,7 @@ namespace AzForgeSetup
 
         private void BtnOpenDocs_Click(object sender, RoutedEventArgs e)
         {
-            OpenPath("https://docs.example/AzForge/docs/index.html#/overview");
+            OpenPath(InstallerEngine.DocsUrl);
         }
 
         /// <summary>
