@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 
@@ -186,7 +187,7 @@ namespace AzForgeSetup
                     // The stored directory is used only if it still exists. The trailing backslash
                     // is trimmed to match how paths are saved.
                     if (!string.IsNullOrWhiteSpace(game) && Directory.Exists(game))
-                        return game.TrimEnd('\\');
+                        return TrimDir(game);
                 }
             }
             catch
@@ -229,7 +230,7 @@ namespace AzForgeSetup
                     // Unlike the game directory, the SDK path is not required to exist, because it
                     // is created during install.
                     if (!string.IsNullOrWhiteSpace(sdk))
-                        return sdk.TrimEnd('\\');
+                        return TrimDir(sdk);
                 }
             }
             catch
@@ -376,8 +377,9 @@ namespace AzForgeSetup
         public static string BuildResumeInstallArgs(InstallPlan plan, UiLang lang)
         {
             // Q wraps a value in quotes and escapes inner quotes, so paths with spaces survive as
-            // single arguments; null becomes "".
-            string Q(string v) => "\"" + (v ?? string.Empty).Replace("\"", "\\\"") + "\"";
+            // single arguments; null becomes "". Trailing backslashes are doubled so that a drive
+            // root such as D:\ does not escape the closing quote.
+            string Q(string v) => "\"" + Regex.Replace((v ?? string.Empty).Replace("\"", "\\\""), @"\\+$", "$0$0") + "\"";
             return string.Join(" ", new[]
             {
                 "--install",
@@ -403,8 +405,8 @@ namespace AzForgeSetup
 
                 var manifest = new InstalledManifest
                 {
-                    GameDir = plan.GameDir.TrimEnd('\\'),
-                    SdkDir = plan.Mode == SetupMode.Developer ? plan.SdkDir.TrimEnd('\\') : string.Empty,
+                    GameDir = TrimDir(plan.GameDir),
+                    SdkDir = plan.Mode == SetupMode.Developer ? TrimDir(plan.SdkDir) : string.Empty,
                     InstalledSampleMod = plan.InstallSampleMod
                 };
 
@@ -739,7 +741,7 @@ namespace AzForgeSetup
             File.WriteAllText(ManifestPath, sb.ToString(), new UTF8Encoding(false));
 
             long totalBytes = 0;
-            foreach (var f in manifest.InstalledFiles)
+            foreach (var f in manifest.InstalledFiles.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 try
                 {
@@ -771,6 +773,14 @@ namespace AzForgeSetup
                 key.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             }
+        }
+
+        // Drops trailing backslashes but keeps the one a drive root such as D:\ needs; a bare D:
+        // would mean that drive's current folder.
+        private static string TrimDir(string dir)
+        {
+            var t = dir.TrimEnd('\\');
+            return t.EndsWith(":") ? t + "\\" : t;
         }
 
         private static void DeleteEmptyDirsRecursive(string dir)

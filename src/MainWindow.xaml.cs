@@ -861,6 +861,8 @@ namespace AzForgeSetup
             TxtProgressTitle.Text   = _s.ProgressTitleInstall;
             TxtProgressStatus.Text  = _s.ProgressPreparing;
             TxtProgressPercent.Text = "0%";
+            // The last run's animation still holds Width, so it is released before the reset.
+            ProgressFill.BeginAnimation(FrameworkElement.WidthProperty, null);
             ProgressFill.Width      = 0;
             TxtLog.Text             = string.Empty;
 
@@ -942,6 +944,8 @@ namespace AzForgeSetup
             TxtProgressTitle.Text   = _s.ProgressTitleUninstall;
             TxtProgressStatus.Text  = _s.ProgressPreparing;
             TxtProgressPercent.Text = "0%";
+            // The last run's animation still holds Width, so it is released before the reset.
+            ProgressFill.BeginAnimation(FrameworkElement.WidthProperty, null);
             ProgressFill.Width      = 0;
             TxtLog.Text             = string.Empty;
 
@@ -990,6 +994,8 @@ namespace AzForgeSetup
             catch (Exception ex)
             {
                 _isBusy = false;
+                // Nothing was uninstalled, so closing must not schedule the setup program's deletion.
+                _wasUninstallDone = false;
                 BtnClose.IsEnabled = true;
                 await ShowModalAsync(_s.ProgressFailed, ex.Message, showCancel: false, okText: "OK");
                 // A failed uninstall returns to the Uninstall page, keeping the manifest so the
