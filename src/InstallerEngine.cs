@@ -33,8 +33,8 @@ namespace AzForgeSetup
         {
             get
             {
-                var asm = Assembly.GetExecutingAssembly().GetName().Version;
-                return asm != null ? $"{asm.Major}.{asm.Minor}.{asm.Build}" : "0.1.0";
+                var version = Assembly.GetExecutingAssembly().GetName().Version;
+                return version != null ? $"{version.Major}.{version.Minor}.{version.Build}" : "0.1.0";
             }
         }
 
@@ -471,18 +471,18 @@ namespace AzForgeSetup
                             P(88, s.LogPath, s.LogPath);
                             // The Release subfolder is added and recorded, so uninstall removes
                             // exactly this entry.
-                            string rel = Path.Combine(manifest.SdkDir, "Release");
-                            AddUserPathEntry(rel);
-                            manifest.AddedPathDir = rel;
+                            string releaseDir = Path.Combine(manifest.SdkDir, "Release");
+                            AddUserPathEntry(releaseDir);
+                            manifest.AddedPathDir = releaseDir;
                         }
 
                         if (plan.Mode == SetupMode.Developer && plan.InstallVsCodeExt &&
                             !string.IsNullOrEmpty(manifest.SdkDir))
                         {
                             string codeCmd = FindVsCodeCmd();
-                            string vsix = Path.Combine(manifest.SdkDir, "plugins", "vscode");
+                            string vsixDir = Path.Combine(manifest.SdkDir, "plugins", "vscode");
                             // Only the first .vsix found in plugins\vscode is installed.
-                            string firstVsix = Directory.GetFiles(vsix, "*.vsix").FirstOrDefault();
+                            string firstVsix = Directory.GetFiles(vsixDir, "*.vsix").FirstOrDefault();
                             if (!string.IsNullOrEmpty(codeCmd) && !string.IsNullOrEmpty(firstVsix))
                             {
                                 P(92, s.LogInstallVsCode, s.LogInstallVsCode);

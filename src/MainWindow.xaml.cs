@@ -834,8 +834,8 @@ namespace AzForgeSetup
                 var ask = await ShowModalAsync(_s.AdminNeededTitle, _s.AdminNeededText, showCancel: true);
                 if (!ask) return;
 
-                var args = (_s.Lang == UiLang.Ru ? "ru" : "en");
-                if (InstallerEngine.RestartElevated("--auto-uninstall --lang " + args))
+                var lang = _s.Lang == UiLang.Ru ? "ru" : "en";
+                if (InstallerEngine.RestartElevated("--auto-uninstall --lang " + lang))
                 {
                     Close();
                 }
