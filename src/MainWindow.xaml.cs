@@ -120,9 +120,9 @@ namespace AzForgeSetup
         {
             Title = _s.WindowTitle;
 
-            var accentTint   = (System.Windows.Media.Brush)FindResource("AccentTintBrush");
-            var accent       = (System.Windows.Media.Brush)FindResource("AccentBrush");
-            var textDim      = (System.Windows.Media.Brush)FindResource("TextDimBrush");
+            var accentTint   = (Brush)FindResource("AccentTintBrush");
+            var accent       = (Brush)FindResource("AccentBrush");
+            var textDim      = (Brush)FindResource("TextDimBrush");
 
             BtnLangRu.Background = _s.Lang == UiLang.Ru ? accentTint : Brushes.Transparent;
             BtnLangRu.Foreground = _s.Lang == UiLang.Ru ? accent : textDim;
@@ -222,10 +222,10 @@ namespace AzForgeSetup
 
         private void UpdateModeCardVisuals()
         {
-            var accent      = (System.Windows.Media.Brush)FindResource("AccentBrush");
-            var border      = (System.Windows.Media.Brush)FindResource("BorderBrushDark");
-            var borderStrong= (System.Windows.Media.Brush)FindResource("BorderStrongBrush");
-            var bgPanel     = (System.Windows.Media.Brush)FindResource("BgPanelBrush");
+            var accent      = (Brush)FindResource("AccentBrush");
+            var border      = (Brush)FindResource("BorderBrushDark");
+            var borderStrong= (Brush)FindResource("BorderStrongBrush");
+            var bgPanel     = (Brush)FindResource("BgPanelBrush");
             // Fixed colour for the selected card background; it is not a theme resource.
             var hoverBg     = new SolidColorBrush(Color.FromRgb(27, 32, 46));
 
@@ -437,16 +437,16 @@ namespace AzForgeSetup
             {
                 BadgeGameStatus.Background  = new SolidColorBrush(Color.FromArgb(26,  74, 222, 128));
                 BadgeGameStatus.BorderBrush = new SolidColorBrush(Color.FromArgb(68,  74, 222, 128));
-                DotGameStatus.Fill  = (System.Windows.Media.Brush)FindResource("OkBrush");
-                TxtGameStatus.Foreground = (System.Windows.Media.Brush)FindResource("OkBrush");
+                DotGameStatus.Fill  = (Brush)FindResource("OkBrush");
+                TxtGameStatus.Foreground = (Brush)FindResource("OkBrush");
                 TxtGameStatus.Text = _s.GameFound;
             }
             else
             {
                 BadgeGameStatus.Background  = new SolidColorBrush(Color.FromArgb(26,  251, 191, 36));
                 BadgeGameStatus.BorderBrush = new SolidColorBrush(Color.FromArgb(68,  251, 191, 36));
-                DotGameStatus.Fill  = (System.Windows.Media.Brush)FindResource("WarnBrush");
-                TxtGameStatus.Foreground = (System.Windows.Media.Brush)FindResource("WarnBrush");
+                DotGameStatus.Fill  = (Brush)FindResource("WarnBrush");
+                TxtGameStatus.Foreground = (Brush)FindResource("WarnBrush");
                 TxtGameStatus.Text = _s.GameMissing;
             }
 
@@ -513,11 +513,11 @@ namespace AzForgeSetup
 
         private void SetStepStyle(Border pill, TextBlock num, TextBlock label, int step, int active)
         {
-            var accentTint= (System.Windows.Media.Brush)FindResource("AccentTintBrush");
-            var accent    = (System.Windows.Media.Brush)FindResource("AccentBrush");
-            var ok        = (System.Windows.Media.Brush)FindResource("OkBrush");
-            var textFaint = (System.Windows.Media.Brush)FindResource("TextFaintBrush");
-            var text      = (System.Windows.Media.Brush)FindResource("TextBrush");
+            var accentTint= (Brush)FindResource("AccentTintBrush");
+            var accent    = (Brush)FindResource("AccentBrush");
+            var ok        = (Brush)FindResource("OkBrush");
+            var textFaint = (Brush)FindResource("TextFaintBrush");
+            var text      = (Brush)FindResource("TextBrush");
 
             if (step == active)
             {
@@ -529,7 +529,7 @@ namespace AzForgeSetup
             {
                 pill.Background    = Brushes.Transparent;
                 num.Foreground     = ok;
-                label.Foreground   = (System.Windows.Media.Brush)FindResource("TextDimBrush");
+                label.Foreground   = (Brush)FindResource("TextDimBrush");
             }
             else
             {
@@ -689,7 +689,7 @@ namespace AzForgeSetup
 
             if (!isPlayerSelected && !isDevSelected)
             {
-                border.BorderBrush = (System.Windows.Media.Brush)FindResource("AccentBorderBrush");
+                border.BorderBrush = (Brush)FindResource("AccentBorderBrush");
             }
         }
 
@@ -889,7 +889,7 @@ namespace AzForgeSetup
             {
                 await InstallerEngine.InstallAsync(plan, _s, progress);
                 // Short pause lets the final 100% state show before the Done page replaces it.
-                await System.Threading.Tasks.Task.Delay(250);
+                await Task.Delay(250);
 
                 TxtDoneTitle.Text    = _s.DoneTitle;
                 TxtDoneSubtitle.Text = _s.DoneSubtitle;
@@ -971,7 +971,7 @@ namespace AzForgeSetup
             try
             {
                 await InstallerEngine.UninstallAsync(manifest, _s, progress);
-                await System.Threading.Tasks.Task.Delay(250);
+                await Task.Delay(250);
 
                 TxtDoneTitle.Text    = _s.UninstallDoneTitle;
                 TxtDoneSubtitle.Text = _s.UninstallDoneSubtitle;
