@@ -153,7 +153,7 @@ namespace AzForgeSetup
                             // FileShare.None fails with IOException while another process,
                             // normally the running game, holds the DLL open. That failure is taken
                             // to mean "running".
-                            using (var fs = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                             {
                                 // locked if exception
                             }
