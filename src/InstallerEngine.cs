@@ -78,7 +78,6 @@ namespace AzForgeSetup
 
             try
             {
-                // Ищем существующего предка директории
                 string checkDir = dir;
                 // The target folder may not exist yet. The loop walks up to the nearest existing
                 // ancestor and tests write access there. At a root, GetDirectoryName returns null

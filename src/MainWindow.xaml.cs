@@ -383,7 +383,7 @@ namespace AzForgeSetup
 
         private void AttachSafePaste(TextBox tb)
         {
-            // Preview Paste — new clipboard read via our own helper.
+            // Preview Paste: the clipboard is read through TryReadClipboardText.
             CommandManager.AddPreviewExecutedHandler(tb, (sender, e) =>
             {
                 // Only Paste is intercepted; every other command on the box runs normally.
